@@ -302,9 +302,9 @@ namespace Selmevex.Core.Server.Automation
             if ((DateTime.Now - lastStdOutProgressTime) > stdOutProgressInterval)
             {
                 // Produces output such as progress:{"pc":42.5,"msg":"Importing"}. The status text
-                // is inserted unescaped, and the number uses the current culture, so a comma
-                // decimal separator can appear.
-                commLink.SendMessage(ProcessStatusMessage.StandardOutProgress, string.Format("progress:{{\"pc\":{0:F1},\"msg\":\"{1}\"}}", percentComplete, status));
+                // is inserted unescaped; the number uses the invariant culture, so the decimal
+                // separator is always a point.
+                commLink.SendMessage(ProcessStatusMessage.StandardOutProgress, string.Format(CultureInfo.InvariantCulture, "progress:{{\"pc\":{0:F1},\"msg\":\"{1}\"}}", percentComplete, status));
                 lastStdOutProgressTime = DateTime.Now;
             }
         }
@@ -382,8 +382,7 @@ namespace Selmevex.Core.Server.Automation
                     if (importArg != null)
                     {
                         // One entry may hold several names in multi-file encoded form. Report
-                        // output decodes them, but the deletion in cleanup passes the raw string
-                        // to File.Delete.
+                        // output and the deletion in cleanup both decode them.
                         importedFiles.Add(importArg.Filename);
                     }
                 }
@@ -404,15 +403,16 @@ namespace Selmevex.Core.Server.Automation
                     {
                         // An exception here propagates out of Start's finally block, and the
                         // recipe deletion below is then skipped.
-                        File.Delete(fileName);
+                        foreach (string file in MultiFilenameHelpers.DecodeMultipleFilenames(fileName))
+                            File.Delete(file);
                     }
                 }
             }
 
             if (deleteCaxFile)
             {
-                // The stdout and command-line links throw NotImplementedException here, so
-                // deleteCaxFile must be false with those links.
+                // The stdout link throws NotImplementedException here, so deleteCaxFile must be
+                // false with it; a dry run always passes false.
                 if (! commLink.DeleteRecipe())
                 {
                     commLink.SendMessage(ProcessStatusMessage.Error, "Could not delete the recipe.");

@@ -40,6 +40,8 @@ namespace Selmevex.Core.Server.Automation
                     }
                     break;
 
+                case ProcessStatusMessage.AbortStatus:
+                case ProcessStatusMessage.ErrorStatus:
                 case ProcessStatusMessage.Error:
                 case ProcessStatusMessage.Logging:
                 case ProcessStatusMessage.RecipeExecutionFailed:
@@ -147,7 +149,15 @@ namespace Selmevex.Core.Server.Automation
 
         public bool DeleteRecipe()
         {
-            throw new NotImplementedException();
+            try
+            {
+                System.IO.File.Delete(recipeFile);
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
     }
 
