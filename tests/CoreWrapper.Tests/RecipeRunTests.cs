@@ -131,7 +131,7 @@ namespace CoreWrapper.Tests
         public void TheCacheHoldsImportsWhileTheRunLastsUnlessItIsOff()
         {
             string cached = Path.Combine(Path.GetTempPath(), "SelmevexCoreServerCache", "bracket.cad");
-            foreach (string mode in new[] { null, "off" })
+            foreach (string mode in new[] { "off", null })
             {
                 Environment.SetEnvironmentVariable("SELMEVEX_CACHE", mode);
                 var link = new RecordingLink(WriteRecipe(folder), () => File.Exists(cached));
