@@ -401,10 +401,19 @@ namespace Selmevex.Core.Server.Automation
                 {
                     if (!string.IsNullOrEmpty(fileName))
                     {
-                        // An exception here propagates out of Start's finally block, and the
-                        // recipe deletion below is then skipped.
+                        // A file that can't be deleted is logged, and the other files and the
+                        // recipe are still deleted.
                         foreach (string file in MultiFilenameHelpers.DecodeMultipleFilenames(fileName))
-                            File.Delete(file);
+                        {
+                            try
+                            {
+                                File.Delete(file);
+                            }
+                            catch (Exception ex)
+                            {
+                                commLink.Log(LoggingLevel.Warn, "info", "Error deleting imported file " + file + ": " + ex.Message);
+                            }
+                        }
                     }
                 }
             }

@@ -109,6 +109,12 @@ namespace CoreWrapper.Tests
             Assert.Contains("info:  Executing ImportCmd", logText);
             Assert.Contains("Success:  ", logText);
             Assert.Equal(new[] { log }, Directory.GetFiles(folder));
+
+            // A name that can't be deleted, a folder, leaves the rest to be deleted.
+            recipe = WriteRecipe(folder, "$(projectroot)|$(projectroot)/bracket.cad");
+            RunMain("-processid", Guid.NewGuid().ToString(), "-deletecax", "true", "-deletecad", "true", "-recipe", recipe, "-log", log);
+            Assert.Equal(new[] { log }, Directory.GetFiles(folder));
+            Assert.DoesNotContain("ErrorStatus", File.ReadAllText(log));
         }
 
         [Fact]
