@@ -45,20 +45,20 @@ namespace Selmevex.Core.Server.Automation
             if (args.Length < 2)
                 return (int)ReturnCodes.Error;
 
-            String applicationGroup, envid, cubeformFileName, cubeformGuid, recipeToProcess, data, outputToProcess, traceFilePath, unusedArgument, personnelGuid;
+            String processId, recipeId, deleteCaxFile, deleteCadFile, recipeToProcess, logFile, dbConnectionString, progressPipe, unusedArgument, runId;
             bool dryRun;
             List<SpinInfo> spinDetails;
 
-            CoreWrapperCommandLine.ParseCoreWrapperCommandLineArgs(args, out applicationGroup, out envid, out
-                    cubeformFileName, out cubeformGuid, out recipeToProcess, out data,
-                out outputToProcess, out traceFilePath, out unusedArgument, out personnelGuid, out dryRun, out spinDetails);
+            CoreWrapperCommandLine.ParseCoreWrapperCommandLineArgs(args, out processId, out recipeId, out
+                    deleteCaxFile, out deleteCadFile, out recipeToProcess, out logFile,
+                out dbConnectionString, out progressPipe, out unusedArgument, out runId, out dryRun, out spinDetails);
 
-            // A dry run only validates a recipe, so the cubeform fields get placeholder values
-            // instead of being required.
+            // A dry run only validates a recipe, so it deletes nothing and the delete flags are
+            // not required.
             if (dryRun)
             {
-                cubeformGuid = "False";
-                cubeformFileName = "False";
+                deleteCadFile = "False";
+                deleteCaxFile = "False";
                 // Here, we will perform a validate of the recipe
                 if (String.Equals(recipeToProcess, string.Empty))
                 {
@@ -68,33 +68,33 @@ namespace Selmevex.Core.Server.Automation
             }
             else
             {
-                // Without an environment id the recipe and data must both be given on the command
+                // Without a recipe id the recipe file and log file must both be given on the command
                 // line.
-                if (envid == string.Empty)
+                if (recipeId == string.Empty)
                 {
-                    if (recipeToProcess == string.Empty || data == string.Empty)
+                    if (recipeToProcess == string.Empty || logFile == string.Empty)
                         return (int)ReturnCodes.Error;
                 }
-                // With an environment id the recipe and data come through the server link, so
-                // passing them here is rejected and an output target is required.
-                if (envid != string.Empty)
+                // With a recipe id the recipe comes through the server link, so passing a recipe file
+                // or log file here is rejected and a database connection is required.
+                if (recipeId != string.Empty)
                 {
-                    if (outputToProcess == string.Empty || recipeToProcess != string.Empty || data != string.Empty)
+                    if (dbConnectionString == string.Empty || recipeToProcess != string.Empty || logFile != string.Empty)
                         return (int)ReturnCodes.Error;
                 }
-                if (applicationGroup == string.Empty || cubeformFileName == string.Empty || cubeformGuid == string.Empty)
+                if (processId == string.Empty || deleteCaxFile == string.Empty || deleteCadFile == string.Empty)
                     return (int)ReturnCodes.Error;
             }
 
-            // No environment id means no server connection; progress goes to the console instead.
-            bool daemonless = envid == string.Empty;
+            // No recipe id means no server connection; progress goes to the console instead.
+            bool daemonless = recipeId == string.Empty;
             ICoreWrapperCommunicationLink commLink;
             if (!daemonless)
             {
                 MachineLicenseInfo.Instance.UpdateProductFactory(ApplicationMode.ServerApplicationMode);
                 // The ids must be valid GUID text; a malformed value throws here, before any link
                 // exists to report it.
-                commLink = new CoreWrapperServerCommunicationLink(new Guid(envid), new Guid(applicationGroup), outputToProcess, new Guid(personnelGuid));
+                commLink = new CoreWrapperServerCommunicationLink(new Guid(recipeId), new Guid(processId), dbConnectionString, new Guid(runId));
                 daemonless = false;
             }
             else
@@ -103,7 +103,7 @@ namespace Selmevex.Core.Server.Automation
                 if (dryRun)
                     commLink = new CoreWrapperStdOutCommunicationLink(recipeToProcess);
                 else
-                    commLink = new CoreWrapperCommandlineCommunicationLink(recipeToProcess, data);
+                    commLink = new CoreWrapperCommandlineCommunicationLink(recipeToProcess, logFile);
             }
 
             // Authorized callers skip the licence checkout; everyone else must obtain one or the
@@ -134,8 +134,8 @@ namespace Selmevex.Core.Server.Automation
             // yields exit code 2 below.
             try
             {
-                CoreWrapper wrapper = new CoreWrapper(cubeformFileName, cubeformGuid, commLink, daemonless);
-                wrapper.Start(traceFilePath, dryRun);
+                CoreWrapper wrapper = new CoreWrapper(deleteCaxFile, deleteCadFile, commLink, daemonless);
+                wrapper.Start(progressPipe, dryRun);
             }
             catch
             {
