@@ -95,11 +95,9 @@ namespace Selmevex.Core.Server.Automation
                 // The ids must be valid GUID text; a malformed value throws here, before any link
                 // exists to report it.
                 commLink = new CoreWrapperServerCommunicationLink(new Guid(recipeId), new Guid(processId), dbConnectionString, new Guid(runId));
-                daemonless = false;
             }
             else
             {
-                daemonless = true;
                 if (dryRun)
                     commLink = new CoreWrapperStdOutCommunicationLink(recipeToProcess);
                 else
