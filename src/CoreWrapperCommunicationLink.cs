@@ -186,8 +186,8 @@ namespace Selmevex.Core.Server.Automation
         {
             try
             {
-                var produce = (IRemoteMessage)Activator.GetObject(typeof(IRemoteMessage), messagingUrl);
-                produce.RunMessage(processId, topic, message);
+                var daemon = (IRemoteMessage)Activator.GetObject(typeof(IRemoteMessage), messagingUrl);
+                daemon.RunMessage(processId, topic, message);
             }
             catch (Exception ex)
             {
@@ -254,8 +254,8 @@ namespace Selmevex.Core.Server.Automation
         {
             try
             {
-                var produce = (IRemoteMessage)Activator.GetObject(typeof(IRemoteMessage), messagingUrl);
-                produce.LogMessage(runId, level, topic, message);
+                var daemon = (IRemoteMessage)Activator.GetObject(typeof(IRemoteMessage), messagingUrl);
+                daemon.LogMessage(runId, level, topic, message);
             }
             catch (Exception ex)
             {
