@@ -497,13 +497,12 @@ namespace Selmevex.Core.Server.Automation
         {
             stringBuilder.AppendLine("   file         : " + fileName);
             // Each probe is wrapped on its own, so one failure, such as a missing file or an
-            // access error, blanks only that field. The lambdas use fileName, not f, which is the
-            // same value.
-            stringBuilder.AppendLine("   exists?      : " + WrapWithTry(fileName, f => File.Exists(fileName).ToString(CultureInfo.InvariantCulture)));
+            // access error, blanks only that field.
+            stringBuilder.AppendLine("   exists?      : " + WrapWithTry(fileName, f => File.Exists(f).ToString(CultureInfo.InvariantCulture)));
             stringBuilder.AppendLine("   size (bytes) : " + WrapWithTry(fileName, f => new FileInfo(f).Length.ToString(CultureInfo.InvariantCulture)));
-            stringBuilder.AppendLine("   modified date: " + WrapWithTry(fileName, f => File.Exists(fileName) ? File.GetLastWriteTime(f).ToLongDateString() : ""));
-            stringBuilder.AppendLine("   MD5 hash     : " + WrapWithTry(fileName, f => CryptoHelpers.CalculateMd5FileHash(fileName)));
-            stringBuilder.AppendLine("   SHA1 hash    : " + WrapWithTry(fileName, f => CryptoHelpers.CalculateSha1FileHash(fileName)));
+            stringBuilder.AppendLine("   modified date: " + WrapWithTry(fileName, f => File.Exists(f) ? File.GetLastWriteTime(f).ToLongDateString() : ""));
+            stringBuilder.AppendLine("   MD5 hash     : " + WrapWithTry(fileName, f => CryptoHelpers.CalculateMd5FileHash(f)));
+            stringBuilder.AppendLine("   SHA1 hash    : " + WrapWithTry(fileName, f => CryptoHelpers.CalculateSha1FileHash(f)));
             stringBuilder.AppendLine();
         }
 
